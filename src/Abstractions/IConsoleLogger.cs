@@ -1,0 +1,9 @@
+using Data.Abstractions;
+using Data.DTOs;
+
+namespace Updater.Abstractions;
+
+public interface IConsoleLogger : ILoggerService
+{
+   void Response(ConsoleAppMessageInfo response);
+}
