@@ -131,7 +131,7 @@ namespace Updater.Services
                         _logger.Info($"Updating MainPlugin to version {instanceRule.MinMainPluginVersion}");
 
                         await externalServiceClient.TryGetZipFile(
-                            pluginPathUrl, pluginName + "_" + version.TransformVersion() + ".zip", path, "");
+                            pluginPathUrl, pluginName + "_" + instanceRule.MinMainPluginVersion.TransformVersion() + ".zip", path, "");
 
                         mainPluginVersion = instanceRule.MinMainPluginVersion;
 
@@ -143,7 +143,7 @@ namespace Updater.Services
                             {
                                 if (x.Value.MaxMainPluginVersion != null)
                                 {
-                                    if (x.Value.MaxMainPluginVersion <= mainPluginVersion)
+                                    if (x.Value.MaxMainPluginVersion >= mainPluginVersion)
                                     {
                                         if (x.Value.IsPreview)
                                         {
@@ -357,7 +357,7 @@ namespace Updater.Services
                 {
                     if (x.Value.MaxMainPluginVersion != null)
                     {
-                        if (x.Value.MaxMainPluginVersion <= mainPluginVersion)
+                        if (x.Value.MaxMainPluginVersion >= mainPluginVersion)
                         {
                             return x.Value.IsPreview ? allowPreview : true;
                         }
@@ -553,7 +553,7 @@ namespace Updater.Services
 
             if (version > mainPluginVersion)
             {
-                (version, isContainsNotSupportedSdkVersionPlugin) = GetMainPluginVersion(version, mainVersionFromInstanceRule, allowSdkVersions, rulesInfo, allowPreview, isContainsNotSupportedSdkVersionPlugin);
+                (version, isContainsNotSupportedSdkVersionPlugin) = GetMainPluginVersion(version, version, allowSdkVersions, rulesInfo, allowPreview, isContainsNotSupportedSdkVersionPlugin);
             }
 
             return (version, isContainsNotSupportedSdkVersionPlugin);

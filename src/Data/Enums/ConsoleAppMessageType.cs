@@ -1,0 +1,7 @@
+namespace Data.Enums;
+
+public enum ConsoleAppMessageType
+{
+   Request,
+   Response,
+}

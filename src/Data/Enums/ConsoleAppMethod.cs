@@ -1,0 +1,8 @@
+namespace Data.Enums;
+
+public enum ConsoleAppMethod
+{
+   CheckUpdateRequest,
+   UpdateMainRequest,
+   ForceUpdateRequest,
+}
