@@ -20,7 +20,8 @@ public class ConsoleAppMessageInfoJsonConverter : JsonConverter<ConsoleAppMessag
       {
          ConsoleAppMethod.CheckUpdateRequest => typeof(ConsoleAppDataCheckUpdateRequest),
          ConsoleAppMethod.UpdateMainRequest => typeof(ConsoleAppDataUpdateMainRequest),
-         _ => typeof(ConsoleAppDataForceUpdateRequest),
+         ConsoleAppMethod.ForceUpdateRequest => typeof(ConsoleAppDataForceUpdateRequest),
+         _ => typeof(object),
       };
       var data = message.TryGetProperty(nameof(ConsoleAppMessageInfo.Data), out var element) ? element.Deserialize(dataType, options) : null;
 
