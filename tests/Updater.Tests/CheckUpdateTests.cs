@@ -75,12 +75,12 @@ public class CheckUpdateTests
       });
       var request = plugin.CheckRequest();
       var version = installed == null ? null : Version.Parse(installed);
-      _ = part switch
+      switch (part)
       {
-         "Instance" => request.InstancePluginVersion = version,
-         "Main" => request.MainPluginVersion = version,
-         _ => request.UpdaterPluginVersion = version,
-      };
+         case "Instance": request.InstancePluginVersion = version; break;
+         case "Main": request.MainPluginVersion = version; break;
+         default: request.UpdaterPluginVersion = version; break;
+      }
       request.AllowPreview = allowPreview;
       request.TerminalId = terminal == null ? null : Guid.Parse(terminal);
 
