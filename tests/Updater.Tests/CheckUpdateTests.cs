@@ -90,6 +90,23 @@ public class CheckUpdateTests
       Assert.Contains("\"Success\":true", output);
    }
 
+   [Fact]
+   public void MovesAMainPluginWithoutARuleByTheRuleForcedForIt()
+   {
+      // Neither the installed Instance nor the installed main plugin has a rule of its own.
+      using var plugin = new Plugin(Plugin.Rules(
+         instance: """{"1.0.0":{"SdkVersion":"8.0","MinMainPluginVersion":"1.0.0"}}""",
+         main: """{"1.1.0":{"SdkVersion":"8.0","ForcedFor":["0.9.0"]}}"""));
+      var request = plugin.CheckRequest();
+      request.InstancePluginVersion = new Version(0, 9, 0);
+      request.MainPluginVersion = new Version(0, 9, 0);
+
+      var (output, _) = plugin.Run(ConsoleAppMethod.CheckUpdateRequest, request);
+
+      Assert.Equal(["Get.Front.Demo_1_1_0.zip"], plugin.Fetched);
+      Assert.Contains("\"IsNeedUpdateInstance\":false,\"IsNeedUpdateMainPlugin\":true", output);
+   }
+
    [Theory]
    [InlineData("ru-RU", "Текущая версия приложения не поддерживает последнюю версию плагина. Обновите приложение.")]
    [InlineData("en-US", "The current version of the application does not support the latest version of the plugin. Update the application.")]

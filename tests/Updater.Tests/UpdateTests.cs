@@ -1,3 +1,4 @@
+using System.Net;
 using Data.DTOs;
 using Data.Enums;
 using Xunit;
@@ -78,6 +79,24 @@ public class UpdateTests
       Assert.True(File.Exists(Path.Combine(plugin.LocalPath, "Updater_2_0_0", "Updater_2_0_0.txt")));
       Assert.True(File.Exists(Path.Combine(plugin.LocalPath, "Get.Front.Demo_1_1_0.txt")));
       Assert.False(File.Exists(Path.Combine(plugin.LocalPath, "Get.Front.Demo_1_1_0.zip")));
+   }
+
+   [Theory]
+   [InlineData(false, new[] { "Instance_3_0_0.zip" })]
+   [InlineData(true, new[] { "Get.Front.Demo_1_1_0.zip", "Updater_2_0_0.zip" })]
+   public void ForceUpdateAnswersFailureWhenTheRepositoryLacksAnArchive(bool instanceThere, string[] fetched)
+   {
+      using var plugin = new Plugin(Rules);
+      plugin.Status = HttpStatusCode.NotFound;
+      if (instanceThere)
+      {
+         Directory.CreateDirectory(Path.Combine(plugin.LocalPath, "Instance_3_0_0"));
+      }
+
+      var (output, _) = plugin.Run(ConsoleAppMethod.ForceUpdateRequest, plugin.ForceRequest(new Version(3, 0, 0)));
+
+      Assert.Equal("""{"Type":"Response","Method":"ForceUpdateRequest","Data":{"Success":false}}""" + Environment.NewLine, output);
+      Assert.Equal(fetched, plugin.Fetched);
    }
 
    [Theory]

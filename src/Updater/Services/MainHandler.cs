@@ -117,20 +117,21 @@ namespace Updater.Services
                 }
 
                 var mainPluginVersion = request.MainPluginVersion;
+                var success = true;
 
                 if (!Directory.Exists(path + "/Instance_" + version?.TransformVersion() + "/"))
                 {
-                    await externalServiceClient.TryGetZipFile(
+                    success = await externalServiceClient.TryGetZipFile(
                         pluginPathUrl, "Instance_" + version?.TransformVersion() + ".zip", path, path + "/Instance_" + version?.TransformVersion() + "/");
                 }
 
-                if (rulesInfo.Instance.TryGetValue(request.Version, out var instanceRule))
+                if (success && rulesInfo.Instance.TryGetValue(request.Version, out var instanceRule))
                 {
                     if (instanceRule.MinMainPluginVersion > mainPluginVersion)
                     {
                         _logger.Info($"Updating MainPlugin to version {instanceRule.MinMainPluginVersion}");
 
-                        await externalServiceClient.TryGetZipFile(
+                        success = await externalServiceClient.TryGetZipFile(
                             pluginPathUrl, pluginName + "_" + instanceRule.MinMainPluginVersion.TransformVersion() + ".zip", path, "");
 
                         mainPluginVersion = instanceRule.MinMainPluginVersion;
@@ -179,15 +180,18 @@ namespace Updater.Services
                             }
                         }
 
-                        UpdateMainPlugin(request);
-                        return;
+                        if (success)
+                        {
+                            UpdateMainPlugin(request);
+                            return;
+                        }
                     }
                 }
 
                 _logger.Response(new ConsoleAppMessageInfo(
                     ConsoleAppMessageType.Response,
                     ConsoleAppMethod.ForceUpdateRequest,
-                    new ConsoleAppDataSuccesResponse(true)));
+                    new ConsoleAppDataSuccesResponse(success)));
             }
             finally
             {
@@ -219,7 +223,7 @@ namespace Updater.Services
 
             try
             {
-                TryGrantAccessToEveryone(request.LocalPath);
+                TryGrantAccessToCurrentUser(request.LocalPath);
 
                 (var mainVersion, response.IsNeedUpdateInstance) = await NeedUpdateInstance(
                 response,
@@ -303,7 +307,7 @@ namespace Updater.Services
                 var versionToUpdate = instancesRules.FirstOrDefault(i => currentInstance.Value?.UpdateTo != null && i.Key.Equals(currentInstance.Value?.UpdateTo)).Key;
                 var instanceVersion = versionToUpdate ?? instancePluginVersion ?? instancesRules.Max(x => x.Key);
 
-                if (instanceVersion != null)
+                if (instanceVersion != null && rulesInfo.Instance.ContainsKey(instanceVersion))
                 {
                     mainVersion = rulesInfo.Instance.FirstOrDefault(i => i.Key.Equals(instanceVersion)).Value.MinMainPluginVersion;
                 }
@@ -482,7 +486,7 @@ namespace Updater.Services
 
             KeyValuePair<Version?, MainPluginRuleInfo>? updateToMainPluginsRules = null;
 
-            if (currentMainPluginRule.Value.UpdateTo != null)
+            if (currentMainPluginRule.Value?.UpdateTo != null)
             {
                 updateToMainPluginsRules = rulesInfo.Main.FirstOrDefault(
                     x => x.Key.Equals(currentMainPluginRule.Value.UpdateTo) && (x.Value.IsPreview ?
@@ -703,14 +707,14 @@ namespace Updater.Services
             return false;
         }
 
-        private static void TryGrantAccessToEveryone(string folderPath)
+        private static void TryGrantAccessToCurrentUser(string folderPath)
         {
             try
             {
                 DirectoryInfo dInfo = new DirectoryInfo(folderPath);
                 DirectorySecurity dSecurity = dInfo.GetAccessControl();
                 dSecurity.AddAccessRule(new FileSystemAccessRule(
-                    new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
+                    WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
                     PropagationFlags.None, AccessControlType.Allow));
                 dInfo.SetAccessControl(dSecurity);
             }
