@@ -307,9 +307,9 @@ namespace Updater.Services
                 var versionToUpdate = instancesRules.FirstOrDefault(i => currentInstance.Value?.UpdateTo != null && i.Key.Equals(currentInstance.Value?.UpdateTo)).Key;
                 var instanceVersion = versionToUpdate ?? instancePluginVersion ?? instancesRules.Max(x => x.Key);
 
-                if (instanceVersion != null && rulesInfo.Instance.ContainsKey(instanceVersion))
+                if (instanceVersion != null && rulesInfo.Instance.TryGetValue(instanceVersion, out var instanceRule))
                 {
-                    mainVersion = rulesInfo.Instance.FirstOrDefault(i => i.Key.Equals(instanceVersion)).Value.MinMainPluginVersion;
+                    mainVersion = instanceRule.MinMainPluginVersion;
                 }
 
                 if (Directory.Exists(path + "/Instance_" + instanceVersion?.TransformVersion() + "/"))
