@@ -38,7 +38,7 @@ public static class DependencyInjectionHelper
     {
        if (_serviceProvider == null)
        {
-          throw new InvalidOperationException("DI container has not been initialized. Call DIContainer.Initialize before using it.");
+          throw new InvalidOperationException("DI container has not been initialized. Call DependencyInjectionHelper.Initialize before using it.");
        }
 
        return _serviceProvider.GetService<T>()!;
@@ -54,7 +54,7 @@ public static class DependencyInjectionHelper
     {
        if (_serviceProvider == null)
        {
-          throw new InvalidOperationException("DI container has not been initialized. Call DIContainer.Initialize before using it.");
+          throw new InvalidOperationException("DI container has not been initialized. Call DependencyInjectionHelper.Initialize before using it.");
        }
 
        return _serviceProvider.CreateScope().ServiceProvider.GetService<T>()!;
