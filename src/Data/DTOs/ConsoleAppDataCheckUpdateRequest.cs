@@ -10,7 +10,6 @@ public class ConsoleAppDataCheckUpdateRequest
    public string UpdaterPathUrl { get; set; } = string.Empty;
    public string CurrentSdkVersion { get; set; } = string.Empty;
    public List<string> SupportedSdkVersions { get; set; } = new();
-   public Version? IikoFrontVersion { get; set; }
    public Version? InstancePluginVersion { get; set; }
    public Version? MainPluginVersion { get; set; }
    public Version? UpdaterPluginVersion { get; set; }

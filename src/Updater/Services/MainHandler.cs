@@ -210,7 +210,6 @@ namespace Updater.Services
             var pluginName = "Get.Front." + request.PluginName;
             var updaterPluginVersion = request.UpdaterPluginVersion;
             var instancePluginVersion = request.InstancePluginVersion;
-            var iikoFrontVersion = request.IikoFrontVersion;
             var mainPluginVersion = request.MainPluginVersion;
             var updaterPathUrl = request.UpdaterPathUrl;
             var pluginPathUrl = request.PluginPathUrl;
